@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Pooling;
+
+namespace SocketPooling
+{
+    /// <summary>
+    /// Process-wide pool of TCP sockets, one ObjectPool per host and port pair.
+    /// </summary>
+    class SocketPool
+    { 
+        private static SocketPool instance = null;
+        private static readonly object syncHelper = new object();
+
+        private Dictionary<string, ObjectPool<ZENSANIA.Sockets.SocketTcp>> hashList;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private SocketPool() 
+        {
+            hashList = new Dictionary<string, ObjectPool<ZENSANIA.Sockets.SocketTcp>>();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private ObjectPool<ZENSANIA.Sockets.SocketTcp> GetSocketQueue(string ipAddress, int port)
+        {
+            string key = string.Format(ResourceManager.StringTable.rPJwvgtCqq(0), ipAddress, port);
+
+            ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = null;
+
+            // The first lookup takes no lock; only the insert below is locked, and the recheck
+            // keeps the first pool added for a key.
+            if (!hashList.TryGetValue(key, out av_queue))
+            {
+                // The pool is built before the lock, so when two callers race for the same key,
+                // the loser's pool is simply dropped.
+                av_queue = new ObjectPool<ZENSANIA.Sockets.SocketTcp>(0);
+
+                lock (hashList)
+                {
+                    if (!hashList.ContainsKey(key))
+                        hashList.Add(key, av_queue);
+                }
+            }
+
+            return av_queue;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.Synchronized)]
+        public ZENSANIA.Sockets.SocketTcp AcquireSocket(string ipAddress, int port) 
+        {
+            ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = GetSocketQueue(ipAddress, port);
+
+            ZENSANIA.Sockets.SocketTcp av_result = av_queue.Pop();
+
+            // A popped socket that is still open is handed back as is, keeping the address, port
+            // and logger it already had.
+            if (!av_result.IsClosed)
+                return av_result;
+
+            // A closed socket gets its address, port and logger set before it is handed out.
+            av_result.IPAddress = ipAddress;
+            av_result.Port = port;
+
+            av_result.Logger = ZENSANIA.Loggers.Logger.GetWorker();
+
+            return av_result;
+        }
+
+        /// <summary>
+        /// The socket goes back to the pool keyed by its own address and port, so the caller must
+        /// not change them after acquiring it.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Release(ZENSANIA.Sockets.SocketTcp socket)
+        {
+            if (socket == null)
+                return;
+
+            ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = GetSocketQueue(socket.IPAddress, socket.Port);
+            av_queue.Push(socket);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SocketPool GetInstance() 
+        {
+            // Double-checked lock, so only one instance is ever created.
+            if (instance == null)
+            {
+                lock (syncHelper)
+                {
+                    if (instance == null)
+                        instance = new SocketPool();
+                }
+            }
+
+            return instance;
+        }
+    }
+}
