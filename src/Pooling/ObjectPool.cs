@@ -22,6 +22,11 @@ namespace Pooling
         {
         }
 
+        public ObjectPool(int capacity)
+        {
+            items = new Queue<T>(capacity);
+        }
+
         [MethodImpl(MethodImplOptions.Synchronized)]
         public virtual T Pop()
         {

@@ -1,8 +1,6 @@
 using ZENSANIA.Data;
-using ZENSANIA.Data.Cache;
 using ZENSANIA.Distributed;
 using ZENSANIA.Loggers;
-using ZENSANIA.MicroKernel;
 using ZENSANIA.Services;
 using System;
 using System.ServiceModel;

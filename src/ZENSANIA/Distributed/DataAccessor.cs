@@ -10,7 +10,6 @@ using ZENSANIA.Data.Linq;
 using ZENSANIA.Objects;
 using ZENSANIA.Services;
 using ZENSANIA.Distributed.Services;
-using ZENSANIA.Data.Orm;
 using ZENSANIA.Data.Mapping;
 
 namespace ZENSANIA.Distributed

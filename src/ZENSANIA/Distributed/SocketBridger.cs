@@ -11,7 +11,6 @@ using ZENSANIA.Security.Cryptography;
 using ZENSANIA.Sessions;
 using ZENSANIA.Loggers;
 using System.ServiceModel;
-using ZENSANIA.MicroKernel.Configuration;
 using SocketPooling;
 using ArgumentFormatting;
 
