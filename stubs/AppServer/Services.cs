@@ -135,7 +135,9 @@ namespace AppServer
 
     /// <summary>
     /// SQL on a SQLite file through Mono.Data.Sqlite, which DbProviderFactories gives; the command's
-    /// parameters are bound as parameters.
+    /// parameters are bound as parameters. Connections take no part in an ambient transaction:
+    /// transactions do not cross to this accessor, and Mono's net.tcp channels leave one behind on
+    /// the thread that opens them.
     /// </summary>
     public class SqliteAccessor : IDataAccessor
     {
@@ -144,7 +146,7 @@ namespace AppServer
 
         public SqliteAccessor(string file)
         {
-            connectionString = "Data Source=" + file;
+            connectionString = "Data Source=" + file + ";Enlist=N";
         }
 
         private System.Data.Common.DbCommand Open(ZENSANIA.Data.Access.DbCommand command)
