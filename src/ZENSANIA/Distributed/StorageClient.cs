@@ -192,12 +192,11 @@ namespace ZENSANIA.Distributed
         /// </summary>
         public void ClearCache()
         {
-            // Targets the folder named by the bare prefix under the application base directory.
-            string local = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LocalCacheDirName);
-
-            if(System.IO.Directory.Exists(local))
+            // Removes every folder that DownFile made under the application base directory, each
+            // named by the prefix and a random suffix, with the files inside it.
+            foreach (string local in System.IO.Directory.GetDirectories(AppDomain.CurrentDomain.BaseDirectory, LocalCacheDirName + "*"))
             {
-                System.IO.Directory.Delete(local);
+                System.IO.Directory.Delete(local, true);
             }
         }
 
