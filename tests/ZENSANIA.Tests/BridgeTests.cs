@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Security;
 using SocketPooling;
 using ZENSANIA.Distributed;
@@ -13,9 +12,9 @@ using Xunit;
 
 namespace ZENSANIA.Tests
 {
-    public class CacheTests
+    public class BridgeTests
     {
-        public CacheTests()
+        public BridgeTests()
         {
             TestServer.Start();
         }
@@ -41,6 +40,16 @@ namespace ZENSANIA.Tests
             client.Remove("cache.bytes");
             Assert.False(client.Exist("cache.bytes"));
             Assert.True(client.Exist("cache.text"));
+        }
+
+        [Fact]
+        public void ServiceBridgerReachesTheCacheThroughTheRemotingService()
+        {
+            var cache = ServiceContainer.GetService<ICacheService>(new ServiceBridger { ServiceName = "Remoting" });
+
+            cache.Set("remoting.key", new byte[] { 9 });
+            Assert.Equal(new byte[] { 9 }, cache.Get("remoting.key"));
+            Assert.True(cache.Exist("remoting.key"));
         }
 
         public static IEnumerable<object[]> Bridgers()
