@@ -209,8 +209,9 @@ namespace AppServer
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void Save2(IDataEntity dataEntity)
         {
-            if (Change(Of(dataEntity)) == 0)
-                Add(dataEntity, Of(dataEntity));
+            Entity entity = Of(dataEntity);
+            if (Change(entity) == 0)
+                Add(dataEntity, entity);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
