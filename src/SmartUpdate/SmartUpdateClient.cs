@@ -19,7 +19,6 @@ namespace SmartUpdate
 		{
 			Bootstrap.AppBootstrap.E7wNmHdzgpnlq();
 			rowngOfS9TGK6mfvKP(this);
-			SetServiceUrl(string.Empty);
 			if (IsLocalFileSystemWebService(GetServiceUrl()))
 			{
 				SetUseDefaultCredentials(true);

@@ -43,6 +43,28 @@ namespace ZENSANIA.Tests
         }
 
         [Fact]
+        public void TheSoapClientConstructsAndKeepsItsAddressAndCredentials()
+        {
+            // Under Mono the SOAP client starts System.Web's runtime, which takes over the test host's
+            // configuration, so it runs in a domain of its own.
+            var domain = AppDomain.CreateDomain("soap", null, AppDomain.CurrentDomain.SetupInformation);
+            try { domain.DoCallBack(UseTheSoapClient); }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        private static void UseTheSoapClient()
+        {
+            var client = new SmartUpdate.SmartUpdateClient();
+            Assert.Equal(string.Empty, client.GetServiceUrl());
+            Assert.False(client.IsUsingDefaultCredentials());
+
+            client.SetServiceUrl("http://127.0.0.1:18733/update");
+            client.SetUseDefaultCredentials(true);
+            Assert.Equal("http://127.0.0.1:18733/update", client.GetServiceUrl());
+            Assert.True(client.IsUsingDefaultCredentials());
+        }
+
+        [Fact]
         public void AnAddressOfNoKnownSchemeIsRefused()
         {
             Assert.Equal(strings.NotSupportUri, Assert.Throws<Exception>(() => UpdateServiceFactory.CreateUpdateService("ftp://127.0.0.1/update")).Message);
