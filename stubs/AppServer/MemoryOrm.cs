@@ -39,7 +39,10 @@ namespace AppServer
 
         private readonly Dictionary<string, List<Row>> tables = new Dictionary<string, List<Row>>();
 
-        private static string TypeName(Type type)
+        /// <summary>
+        /// The "[FullName,AssemblyName]" name of a type, as the library sends it.
+        /// </summary>
+        internal static string TypeName(Type type)
         {
             return string.Format("[{0},{1}]", type.FullName, type.GetAssemblyName());
         }

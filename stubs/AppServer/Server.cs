@@ -19,6 +19,7 @@ using System.Threading;
 using ZENSANIA.Data.Access;
 using ZENSANIA.Data.ORM;
 using ZENSANIA.Distributed;
+using ZENSANIA.Objects;
 using ZENSANIA.Security;
 using ZENSANIA.Serialization;
 using ZENSANIA.Services;
@@ -193,7 +194,7 @@ namespace AppServer
 
         private static Type TypeOf(byte[] name)
         {
-            return Type.GetType(Encoding.UTF8.GetString(name), true);
+            return ClassProvider.GetType(Encoding.UTF8.GetString(name));
         }
 
         /// <summary>

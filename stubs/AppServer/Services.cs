@@ -7,7 +7,6 @@ using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using ZENSANIA;
 using ZENSANIA.Data;
 using ZENSANIA.Data.Access;
 using ZENSANIA.Data.Linq;
@@ -225,7 +224,7 @@ namespace AppServer
 
         public string GetQueryLanguage()
         {
-            return string.Format("[{0},{1}]", typeof(TSqlLanguage).FullName, typeof(TSqlLanguage).GetAssemblyName());
+            return MemoryOrm.TypeName(typeof(TSqlLanguage));
         }
     }
 }
