@@ -118,13 +118,17 @@ namespace ZENSANIA.Tests
             Assert.Equal(2, Assert.Single(people.Rows)["Id"]);
             orm.Update(people, new ColumnCollection { new Column { Name = "Name", DefaultValue = "bo" } }, new Condition().Add("Id", 2));
             Assert.Equal("bo", people.Rows[0]["Name"]);
+            // Of the loaded rows, only those that the condition matches take the new values.
+            orm.Select(people);
             orm.Update(people, new Dictionary<string, object> { { "Name", "b" } }, new Condition().Add("Id", 2));
+            Assert.Equal(new object[] { "ann", "b" }, people.Rows.Select(p => p["Name"]));
             orm.Select(people);
             Assert.Equal(new object[] { "ann", "b" }, people.Rows.Select(p => p["Name"]));
 
-            orm.Delete(ada);
             orm.Delete(people, new Condition().Add("Id", 2));
-            Assert.Empty(people.Rows);
+            Assert.Equal(1, Assert.Single(people.Rows)["Id"]);
+            Assert.Equal(1, Assert.Single(orm.Select(new People()).Rows)["Id"]);
+            orm.Delete(ada);
             orm.Insert(new Person(3, "cy"));
             orm.Delete(people);
             Assert.Empty(orm.Select(people).Rows);

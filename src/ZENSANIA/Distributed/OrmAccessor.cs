@@ -148,9 +148,8 @@ namespace ZENSANIA.Distributed
 
         public void Delete(ITable table, Condition condition)
         {
-            // The local rows are all cleared before the remote delete, whatever the condition
-            // matches.
-            table.Rows.Clear();
+            // The local rows that the condition matches are removed before the remote delete.
+            table.Rows.RemoveAll(row => condition == null || condition.IsMatch(name => row[name]));
             _ormAccessor.Delete(table, condition);
         }
 
@@ -170,11 +169,13 @@ namespace ZENSANIA.Distributed
         {
             // The bulk update is sent against a new instance of the table's runtime type, not the
             // caller's table. That type needs a public parameterless constructor. Only the rows
-            // already loaded in the local table are then patched with the same values. Rows the
-            // condition matched on the server are not reloaded.
+            // already loaded in the local table that the condition matches are then patched with
+            // the same values. Rows the condition matched on the server are not reloaded.
             _ormAccessor.Update(Activator.CreateInstance(table.GetType()) as ITable, colValues, condition);
             foreach (IEntity row in table.Rows)
             {
+                if (condition != null && !condition.IsMatch(name => row[name]))
+                    continue;
                 foreach (var item in colValues)
                 {
                     row.SetValue(item.Key, item.Value);
