@@ -28,18 +28,15 @@ namespace SocketPooling
 
             ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = null;
 
-            // The first lookup takes no lock; only the insert below is locked, and the recheck
-            // keeps the first pool added for a key.
-            if (!hashList.TryGetValue(key, out av_queue))
+            // The lookup and the insert are under one lock, so every caller gets the one pool
+            // kept for a key.
+            lock (hashList)
             {
-                // The pool is built before the lock, so when two callers race for the same key,
-                // the loser's pool is simply dropped.
-                av_queue = new ObjectPool<ZENSANIA.Sockets.SocketTcp>(0);
-
-                lock (hashList)
+                if (!hashList.TryGetValue(key, out av_queue))
                 {
-                    if (!hashList.ContainsKey(key))
-                        hashList.Add(key, av_queue);
+                    av_queue = new ObjectPool<ZENSANIA.Sockets.SocketTcp>(0);
+
+                    hashList.Add(key, av_queue);
                 }
             }
 
