@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using ZENSANIA.Distributed;
 using Xunit;
@@ -36,6 +38,15 @@ namespace ZENSANIA.Tests
             client.DeleteFile("docs", "b.txt");
             Assert.False(client.FileIsExists("org1", "docs", "a.txt"));
             Assert.False(client.FileIsExists("docs", "b.txt"));
+        }
+
+        [Fact]
+        public void DownFileNamesDifferEvenWithinOneClockTick()
+        {
+            MethodInfo generate = typeof(StorageClient).GetNestedType("RandomStringGenerator", BindingFlags.NonPublic).GetMethod("GenerateRandomString");
+
+            var names = Enumerable.Range(0, 1000).Select(i => (string)generate.Invoke(null, new object[] { 12 }));
+            Assert.Equal(1000, names.Distinct().Count());
         }
 
         [Fact]

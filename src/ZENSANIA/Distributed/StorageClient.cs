@@ -208,19 +208,17 @@ namespace ZENSANIA.Distributed
         /// </summary>
         private class RandomStringGenerator
         {
+            private static int seedOffset = 0;
+
             public static string GenerateRandomString(int length)
             {
-                int seedOffset = 0;
-
                 string result = string.Empty;
 
-                long ticks = DateTime.Now.Ticks + seedOffset;
+                // Each call adds the next offset to the clock ticks, so calls within the same tick
+                // still get different seeds.
+                long ticks = DateTime.Now.Ticks + System.Threading.Interlocked.Increment(ref seedOffset);
 
-                seedOffset++;
-
-                // The seed is derived from the current clock ticks, so calls within the same tick
-                // can produce the same sequence.
-                Random random = new Random((int)(ticks & 0xffffffffL) | (int)(ticks >> seedOffset));
+                Random random = new Random((int)(ticks & 0xffffffffL));
 
                 for (int i = 0; i < length; i++)
                 {
