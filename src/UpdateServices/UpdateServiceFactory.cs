@@ -41,7 +41,8 @@ namespace UpdateServices
 
             System.ServiceModel.Channels.Binding binding = null;
 
-            // The lowercased uri is used both for scheme matching and as the endpoint address.
+            // The lowercased uri is used for scheme matching; the endpoint address is the uri as
+            // given.
             string tmp = uri.ToLower();
 
             if (tmp.StartsWith(Literals.tcp))
@@ -90,12 +91,16 @@ namespace UpdateServices
 
             // The channel factory is not kept or closed here; only the channel it creates is
             // cached.
-            ChannelFactory<IUpdateService> cf = new ChannelFactory<IUpdateService>(binding, tmp);
+            ChannelFactory<IUpdateService> cf = new ChannelFactory<IUpdateService>(binding, uri);
 
-            UpdateService = cf.CreateChannel();
+            // Concurrent first calls may each build a factory, but only the first makes a channel,
+            // and every caller gets that one.
+            lock (objForLock)
+            {
+                if (UpdateService == null)
+                    UpdateService = cf.CreateChannel();
+            }
 
-            // The check and assignment are not under one lock, so concurrent first calls may each
-            // build a channel and the last assignment wins.
             return sUpdateService;
         }
     }
