@@ -39,9 +39,11 @@ namespace FileHelpers
 			{
 				fs = new System.IO.FileStream(smartFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 				fileData = new byte[fs.Length];
-				// A single Read call is not guaranteed to fill the buffer; the byte count it
-				// returns is ignored. The cast to int limits files to int.MaxValue bytes.
-				fs.Read(fileData, 0, (int)fs.Length);
+				// A single Read call is not guaranteed to fill the buffer, so reading goes on until
+				// it is full or the file ends. The cast to int limits files to int.MaxValue bytes.
+				int offset = 0, count;
+				while (offset < fileData.Length && (count = fs.Read(fileData, offset, fileData.Length - offset)) > 0)
+					offset += count;
 			}
 			catch
 			{
