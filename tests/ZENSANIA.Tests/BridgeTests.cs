@@ -139,7 +139,7 @@ namespace ZENSANIA.Tests
 
         [Theory]
         [InlineData("http://127.0.0.1:18730/cache@app", Strings.ServiceNotRecognized)]
-        [InlineData("efir://127.0.0.1:18730/cache", Strings.ServiceEmptyAddress)]
+        [InlineData("efir://127.0.0.1/cache@app", Strings.ServiceEmptyAddress)]
         [InlineData("efir://127.0.0.1:port/cache@app", Strings.ServiceInvalidPort)]
         public void AWrongUrlIsRefused(string url, string message)
         {

@@ -15,7 +15,7 @@ namespace ZENSANIA.Tests
     {
         private static readonly Lazy<AppServer.Server> server = new Lazy<AppServer.Server>(AppServer.Server.Start);
 
-        public const string SocketUrl = "efir://127.0.0.1:18730/cache@app";
+        public const string SocketUrl = "efir://127.0.0.1:18730";
 
         public static void Start()
         {

@@ -218,8 +218,9 @@ namespace ZENSANIA.Distributed
 			index = "efir://".Length;
 			queryBase = url.Substring(index, url.Length - index);
 
-			// The text after the scheme must contain "@" somewhere after its first character.
-			if (queryBase.IndexOf("@") <= 0)
+			// The text after the scheme must contain ":" somewhere after its first character: a
+			// host, then its port.
+			if (queryBase.IndexOf(":") <= 0)
 				throw new Exception(Strings.ServiceEmptyAddress);
 			
 			FAddress = queryBase.Split(':')[0];
