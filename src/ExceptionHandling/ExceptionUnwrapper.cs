@@ -27,12 +27,13 @@ namespace ExceptionHandling
 
         /// <summary>
         /// Reflection wrapper exceptions are replaced by their inner exception so callers see the
-        /// real cause; any other exception is returned unchanged.
+        /// real cause; one without an inner exception, and any other exception, is returned
+        /// unchanged.
         /// </summary>
         private static Exception Unwrap(Exception exception)
         {
             if (exception is System.Reflection.TargetInvocationException || exception is System.Reflection.TargetException || exception is System.Reflection.TargetParameterCountException)
-                return exception.InnerException;
+                return exception.InnerException ?? exception;
 
             return exception;
         }

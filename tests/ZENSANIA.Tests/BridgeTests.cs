@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Security;
 using SocketPooling;
 using ZENSANIA.Distributed;
@@ -146,6 +147,14 @@ namespace ZENSANIA.Tests
             var probe = ServiceContainer.GetService<IProbe>(new SocketBridger { Url = url });
 
             Assert.Equal(message, Assert.Throws<Exception>(() => probe.Echo("x")).Message);
+        }
+
+        [Fact]
+        public void ACallThatTheLocalServiceCannotTakeKeepsItsCause()
+        {
+            var probe = ServiceContainer.GetService<IProbe>(new DirectServiceBridger());
+
+            Assert.Throws<TargetException>(() => ((ICacheService)probe).Count());
         }
 
         [Fact]
