@@ -70,12 +70,9 @@ namespace AppServer
             return Rows(table).Where(row => Holds(condition, row)).ToList();
         }
 
-        /// <summary>
-        /// No condition holds for every row.
-        /// </summary>
         private static bool Holds(Condition condition, Row row)
         {
-            return condition == null || condition.IsMatch(name => row.Values[name]);
+            return Condition.Holds(condition, name => row.Values[name]);
         }
 
         private Row Find(Entity entity)

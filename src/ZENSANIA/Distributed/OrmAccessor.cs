@@ -149,7 +149,7 @@ namespace ZENSANIA.Distributed
         public void Delete(ITable table, Condition condition)
         {
             // The local rows that the condition matches are removed before the remote delete.
-            table.Rows.RemoveAll(row => condition == null || condition.IsMatch(name => row[name]));
+            table.Rows.RemoveAll(row => Condition.Holds(condition, name => row[name]));
             _ormAccessor.Delete(table, condition);
         }
 
@@ -174,7 +174,7 @@ namespace ZENSANIA.Distributed
             _ormAccessor.Update(Activator.CreateInstance(table.GetType()) as ITable, colValues, condition);
             foreach (IEntity row in table.Rows)
             {
-                if (condition != null && !condition.IsMatch(name => row[name]))
+                if (!Condition.Holds(condition, name => row[name]))
                     continue;
                 foreach (var item in colValues)
                 {

@@ -56,6 +56,14 @@ namespace ZENSANIA.Data.ORM
         {
             return terms.All(term => Equals(valueOf(term.Key), term.Value));
         }
+
+        /// <summary>
+        /// No condition holds for every row.
+        /// </summary>
+        public static bool Holds(Condition condition, Func<string, object> valueOf)
+        {
+            return condition == null || condition.IsMatch(valueOf);
+        }
     }
 
     /// <summary>
