@@ -26,42 +26,42 @@ namespace SocketPooling
         {
             string key = string.Format(ResourceManager.StringTable.rPJwvgtCqq(0), ipAddress, port);
 
-            ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = null;
+            ObjectPool<ZENSANIA.Sockets.SocketTcp> queue = null;
 
             // The lookup and the insert are under one lock, so every caller gets the one pool
             // kept for a key.
             lock (hashList)
             {
-                if (!hashList.TryGetValue(key, out av_queue))
+                if (!hashList.TryGetValue(key, out queue))
                 {
-                    av_queue = new ObjectPool<ZENSANIA.Sockets.SocketTcp>(0);
+                    queue = new ObjectPool<ZENSANIA.Sockets.SocketTcp>(0);
 
-                    hashList.Add(key, av_queue);
+                    hashList.Add(key, queue);
                 }
             }
 
-            return av_queue;
+            return queue;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.Synchronized)]
         public ZENSANIA.Sockets.SocketTcp AcquireSocket(string ipAddress, int port) 
         {
-            ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = GetSocketQueue(ipAddress, port);
+            ObjectPool<ZENSANIA.Sockets.SocketTcp> queue = GetSocketQueue(ipAddress, port);
 
-            ZENSANIA.Sockets.SocketTcp av_result = av_queue.Pop();
+            ZENSANIA.Sockets.SocketTcp socket = queue.Pop();
 
             // A popped socket that is still open is handed back as is, keeping the address, port
             // and logger it already had.
-            if (!av_result.IsClosed)
-                return av_result;
+            if (!socket.IsClosed)
+                return socket;
 
             // A closed socket gets its address, port and logger set before it is handed out.
-            av_result.IPAddress = ipAddress;
-            av_result.Port = port;
+            socket.IPAddress = ipAddress;
+            socket.Port = port;
 
-            av_result.Logger = ZENSANIA.Loggers.Logger.GetWorker();
+            socket.Logger = ZENSANIA.Loggers.Logger.GetWorker();
 
-            return av_result;
+            return socket;
         }
 
         /// <summary>
@@ -74,8 +74,8 @@ namespace SocketPooling
             if (socket == null)
                 return;
 
-            ObjectPool<ZENSANIA.Sockets.SocketTcp> av_queue = GetSocketQueue(socket.IPAddress, socket.Port);
-            av_queue.Push(socket);
+            ObjectPool<ZENSANIA.Sockets.SocketTcp> queue = GetSocketQueue(socket.IPAddress, socket.Port);
+            queue.Push(socket);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
