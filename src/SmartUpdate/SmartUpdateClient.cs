@@ -33,20 +33,20 @@ namespace SmartUpdate
 		[MethodImpl(MethodImplOptions.NoInlining)]
          [System.Runtime.CompilerServices.SpecialName()]
         public string GetServiceUrl() {
-            return (string) (GetUrl(this));
+            return GetUrl(this);
         }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
          [System.Runtime.CompilerServices.SpecialName()]
-         public void SetServiceUrl(string n)
+         public void SetServiceUrl(string url)
          {
-			 if (IsLocalFileSystemWebService((string)GetUrl(this))
+			 if (IsLocalFileSystemWebService(GetUrl(this))
 				 && !useDefaultCredentialsSetExplicitly
-				 && !IsLocalFileSystemWebService(n))
+				 && !IsLocalFileSystemWebService(url))
 			 {
 				 this.UseDefaultCredentials = false;
 			 }
-			 this.Url = n;
+			 this.Url = url;
          }
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -58,9 +58,9 @@ namespace SmartUpdate
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
          [System.Runtime.CompilerServices.SpecialName()]
-         public void SetUseDefaultCredentials(bool n)
+         public void SetUseDefaultCredentials(bool value)
          {
-			 this.UseDefaultCredentials = n;
+			 this.UseDefaultCredentials = value;
 			 useDefaultCredentialsSetExplicitly = true;
          }
 
@@ -68,7 +68,7 @@ namespace SmartUpdate
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public System.DateTime GetSmartUpdateTime()
 		{
-			object[] results = this.Invoke((string)ResourceManager.StringTable.rPJwvgtCqq(204), new object[0]);
+			object[] results = this.Invoke(ResourceManager.StringTable.rPJwvgtCqq(204), new object[0]);
 			return ((System.DateTime)(results[0]));
 		}
 		
@@ -76,12 +76,7 @@ namespace SmartUpdate
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetSmartFileCount(System.DateTime lastTime)
 		{
-			string methodName =
-				ResourceManager.StringTable.rPJwvgtCqq(244);
-			object[] results;
-			object[] parameters = new object[1];
-			parameters[0] = lastTime;
-			results = this.Invoke(methodName, parameters);
+			object[] results = this.Invoke(ResourceManager.StringTable.rPJwvgtCqq(244), new object[] { lastTime });
 			return ((int)(results[0]));
 		}
 		
@@ -98,46 +93,42 @@ namespace SmartUpdate
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public byte[] DownloadSmartFile(string smartFileName)
 		{
-			string methodName = ResourceManager.StringTable.rPJwvgtCqq(326);
-			object[] results;
-			object[] parameters = new object[1];
-			parameters[0] = smartFileName;
-			results = this.Invoke(methodName, parameters);
+			object[] results = this.Invoke(ResourceManager.StringTable.rPJwvgtCqq(326), new object[] { smartFileName });
 			return ((byte[])(results[0]));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool IsLocalFileSystemWebService(string n)
+		private bool IsLocalFileSystemWebService(string url)
 		{
-			if (n == null || n == string.Empty)
+			if (url == null || url == string.Empty)
 			{
 				return false;
 			}
-			System.Uri uri = new System.Uri(n);
+			System.Uri uri = new System.Uri(url);
 			if (GetPort(uri) < 1024)
 			{
 				return false;
 			}
-			if (string.Compare((string)GetHost(uri), ResourceManager.StringTable.rPJwvgtCqq(364), System.StringComparison.OrdinalIgnoreCase) != 0)
+			if (string.Compare(GetHost(uri), ResourceManager.StringTable.rPJwvgtCqq(364), System.StringComparison.OrdinalIgnoreCase) != 0)
 			{
 				return false;
 			}
 			return true;
 		}
 
-		internal static object GetUrl(object n)
+		internal static string GetUrl(System.Web.Services.Protocols.WebClientProtocol client)
 		{
-			return ((System.Web.Services.Protocols.WebClientProtocol)n).Url;
+			return client.Url;
 		}
 
-		internal static int GetPort(object n)
+		internal static int GetPort(System.Uri uri)
 		{
-			return ((System.Uri)n).Port;
+			return uri.Port;
 		}
 
-		internal static object GetHost(object n)
+		internal static string GetHost(System.Uri uri)
 		{
-			return ((System.Uri)n).Host;
+			return uri.Host;
 		}
     }
 }
