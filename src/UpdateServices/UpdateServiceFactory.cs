@@ -43,9 +43,9 @@ namespace UpdateServices
 
             // The lowercased uri is used for scheme matching; the endpoint address is the uri as
             // given.
-            string tmp = uri.ToLower();
+            string lowerUri = uri.ToLower();
 
-            if (tmp.StartsWith(Literals.tcp))
+            if (lowerUri.StartsWith(Literals.tcp))
             {
                 var netTcpBind = new NetTcpBinding();
                 // 67108864 bytes is 64 MB; message size, string content and array length limits
@@ -59,7 +59,7 @@ namespace UpdateServices
 
                 binding = netTcpBind;
             }
-            else if (tmp.StartsWith(Literals.http))
+            else if (lowerUri.StartsWith(Literals.http))
             {
                 var httpBind = new BasicHttpBinding();
                 httpBind.MaxReceivedMessageSize = 67108864;
@@ -68,7 +68,7 @@ namespace UpdateServices
                 httpBind.Security.Mode = BasicHttpSecurityMode.None;
                 binding = httpBind;
             }
-            else if (tmp.StartsWith(Literals.msmq))
+            else if (lowerUri.StartsWith(Literals.msmq))
             {
                 var netMsmqBind = new NetMsmqBinding();
                 netMsmqBind.MaxReceivedMessageSize = 67108864;
@@ -77,7 +77,7 @@ namespace UpdateServices
                 netMsmqBind.Security.Mode = NetMsmqSecurityMode.None;
                 binding = netMsmqBind;
             }
-            else if (tmp.StartsWith(Literals.msmqAlt))
+            else if (lowerUri.StartsWith(Literals.msmqAlt))
             {
                 var netMsmqBind = new NetMsmqBinding();
                 netMsmqBind.MaxReceivedMessageSize = 67108864;
