@@ -19,7 +19,7 @@ namespace ZENSANIA.Distributed
     /// </summary>
     public sealed class ServiceBridger : IServiceBridger
     {
-        private static readonly string updateMethodName;
+        private static readonly string defaultServiceName;
         private IServiceInfo serviceInfo;
         private Token token;
         private string userToken;
@@ -33,7 +33,7 @@ namespace ZENSANIA.Distributed
             this.userToken = string.Empty;
             this.sessionID = Guid.NewGuid();
             // The default service name is set once, in the static constructor.
-            this.ServiceName = updateMethodName;
+            this.ServiceName = defaultServiceName;
         }
 
         public string ServiceName
@@ -88,13 +88,13 @@ namespace ZENSANIA.Distributed
             message.ServiceType = serviceType.GetBytes();
             message.Method = method.Name;
             message.DeclaringType = method.DeclaringType.GetBytes();
-            ParameterInfo[] pps = method.GetParameters();
+            ParameterInfo[] parameters = method.GetParameters();
             message.Args = args;
 
-            for (int i = 0; i < pps.Length; i++)
+            for (int i = 0; i < parameters.Length; i++)
             {
-                ParameterInfo pp = pps[i];
-                message.Parameters.Add(pp.ParameterType.GetBytes());
+                ParameterInfo parameter = parameters[i];
+                message.Parameters.Add(parameter.ParameterType.GetBytes());
             }
 
             // This is the bridger's own session ID, which SendMessage replaces when the
@@ -216,7 +216,7 @@ namespace ZENSANIA.Distributed
         [MethodImpl(MethodImplOptions.NoInlining)]
         static ServiceBridger()
         {
-            updateMethodName = ResourceManager.StringTable.rPJwvgtCqq(170);
+            defaultServiceName = ResourceManager.StringTable.rPJwvgtCqq(170);
         }
     }
 }
