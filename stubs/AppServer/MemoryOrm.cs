@@ -221,31 +221,31 @@ namespace AppServer
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public int Delete2(string T, Condition condition)
+        public int Delete2(string typeName, Condition condition)
         {
-            return Rows(T).RemoveAll(row => Holds(condition, row));
+            return Rows(typeName).RemoveAll(row => Holds(condition, row));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public int Update2(string T, Dictionary<string, object> colValues, Condition condition)
+        public int Update2(string typeName, Dictionary<string, object> colValues, Condition condition)
         {
-            return Change(Matching(T, condition), colValues);
+            return Change(Matching(typeName, condition), colValues);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public IList Select2(string T, Condition condition, List<string> propertys, int skip, int count)
+        public IList Select2(string typeName, Condition condition, List<string> propertys, int skip, int count)
         {
-            IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(ClassProvider.GetType(T)));
-            IEnumerable<Row> rows = Matching(T, condition).Skip(skip);
+            IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(ClassProvider.GetType(typeName)));
+            IEnumerable<Row> rows = Matching(typeName, condition).Skip(skip);
             foreach (Row row in count > 0 ? rows.Take(count) : rows)
                 list.Add(Load(row, propertys));
             return list;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public int Count2(string T, Condition condition, List<string> propertys)
+        public int Count2(string typeName, Condition condition, List<string> propertys)
         {
-            return Matching(T, condition).Count;
+            return Matching(typeName, condition).Count;
         }
     }
 }

@@ -83,7 +83,7 @@ namespace ZENSANIA.Distributed
             // Exists is cleared before the call. If nothing comes back, or the result does not
             // exist, the entity stays marked as not existing and its State is left unchanged.
             dataEntity.Exists = false;
-            IEntity result = (IEntity)_ormAccessor.Query(dataEntity);
+            IEntity result = _ormAccessor.Query(dataEntity);
             if (result == null || !result.Exists)
             {
                 return result;
@@ -132,11 +132,11 @@ namespace ZENSANIA.Distributed
             // Rows are cleared before the remote call. If Select throws, the caller's table is
             // left empty.
             table.Rows.Clear();
-            ITable tabl = _ormAccessor.Select(table, condition);
+            ITable selected = _ormAccessor.Select(table, condition);
             // The local table receives the fetched rows, but the method returns the table the
             // service sent back.
-            table.Rows.AddRange(tabl.Rows);
-            return tabl;
+            table.Rows.AddRange(selected.Rows);
+            return selected;
         }
 
         public void Delete(ITable table)
@@ -318,12 +318,12 @@ namespace ZENSANIA.Distributed
             return Delete(typeof(T), condition);
         }
 
-        private int Delete(Type T, Condition condition)
+        private int Delete(Type type, Condition condition)
         {
             // Entity types are passed to the service as "[FullName,AssemblyName]". For example, a
             // type App.Order in assembly App gives "[App.Order,App]". The same format is used by
             // Update, Select and Count.
-            return ((IDataChannel)_ormAccessor).Delete2(string.Format("[{0},{1}]", T.FullName, T.GetAssemblyName()), condition);
+            return ((IDataChannel)_ormAccessor).Delete2(string.Format("[{0},{1}]", type.FullName, type.GetAssemblyName()), condition);
         }
         #endregion
 
@@ -333,9 +333,9 @@ namespace ZENSANIA.Distributed
             return Update(typeof(T), colValues, condition);
         }
 
-        private int Update(Type T, Dictionary<string, object> colValues, Condition condition)
+        private int Update(Type type, Dictionary<string, object> colValues, Condition condition)
         {
-            return ((IDataChannel)_ormAccessor).Update2(string.Format("[{0},{1}]", T.FullName, T.GetAssemblyName()), colValues, condition);
+            return ((IDataChannel)_ormAccessor).Update2(string.Format("[{0},{1}]", type.FullName, type.GetAssemblyName()), colValues, condition);
         }
         #endregion
 
@@ -451,25 +451,25 @@ namespace ZENSANIA.Distributed
             return Delete(dataEntity);
         }
 
-        int IDataChannel.Delete2(string T, Condition condition)
+        int IDataChannel.Delete2(string typeName, Condition condition)
         {
-            return ((IDataChannel)_ormAccessor).Delete2(T, condition);
+            return ((IDataChannel)_ormAccessor).Delete2(typeName, condition);
         }
 
-        int IDataChannel.Update2(string T, Dictionary<string, object> colValues, Condition condition)
+        int IDataChannel.Update2(string typeName, Dictionary<string, object> colValues, Condition condition)
         {
-            return ((IDataChannel)_ormAccessor).Update2(T, colValues, condition);
+            return ((IDataChannel)_ormAccessor).Update2(typeName, colValues, condition);
         }
 
 
-        IList IDataChannel.Select2(string T, Condition condition, List<string> propertys, int skip, int count)
+        IList IDataChannel.Select2(string typeName, Condition condition, List<string> propertys, int skip, int count)
         {
-            return ((IDataChannel)_ormAccessor).Select2(T, condition, propertys, skip, count);
+            return ((IDataChannel)_ormAccessor).Select2(typeName, condition, propertys, skip, count);
         }
 
-        int IDataChannel.Count2(string T, Condition condition, List<string> propertys)
+        int IDataChannel.Count2(string typeName, Condition condition, List<string> propertys)
         {
-            return ((IDataChannel)_ormAccessor).Count2(T, condition, propertys);
+            return ((IDataChannel)_ormAccessor).Count2(typeName, condition, propertys);
         }
         #endregion
     }

@@ -157,7 +157,7 @@ namespace ZENSANIA.Data.ORM
     }
 
     /// <summary>
-    /// Calls on IDataEntity classes; T names the class as "[FullName,AssemblyName]".
+    /// Calls on IDataEntity classes; typeName names the class as "[FullName,AssemblyName]".
     /// </summary>
     public interface IDataChannel
     {
@@ -173,16 +173,16 @@ namespace ZENSANIA.Data.ORM
 
         int Delete2(IDataEntity dataEntity);
 
-        int Delete2(string T, Condition condition);
+        int Delete2(string typeName, Condition condition);
 
-        int Update2(string T, Dictionary<string, object> colValues, Condition condition);
+        int Update2(string typeName, Dictionary<string, object> colValues, Condition condition);
 
         /// <summary>
         /// A List of the named class; skip rows, then count of them (all when count is 0), with
         /// only the named properties loaded when propertys names any.
         /// </summary>
-        IList Select2(string T, Condition condition, List<string> propertys, int skip, int count);
+        IList Select2(string typeName, Condition condition, List<string> propertys, int skip, int count);
 
-        int Count2(string T, Condition condition, List<string> propertys);
+        int Count2(string typeName, Condition condition, List<string> propertys);
     }
 }
