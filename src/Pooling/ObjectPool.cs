@@ -79,7 +79,7 @@ namespace Pooling
                         entry = items.Dequeue();
 
                         if (entry is IDisposable)
-                            ((IDisposable)(object)entry).Dispose();
+                            ((IDisposable)entry).Dispose();
                     }
                 }
             }

@@ -58,7 +58,7 @@ namespace ZENSANIA.Distributed
 				// The resolved language is cached only when remote lookup and instantiation both
 				// succeed; on any failure the field stays null, so each later read retries the
 				// remote call and hands back a fresh TSqlLanguage that is never stored.
-				if ((_language == null))
+				if (_language == null)
 					try
 					{
                         //从远程服务器端获取数据查询语言
@@ -70,7 +70,7 @@ namespace ZENSANIA.Distributed
 					{
 					}
                 //如果是新创建的引用则返回，否则创建一个新的查询语言类的引用
-                if ((_language != null))
+                if (_language != null)
                     return _language;
                 else
                     return new TSqlLanguage();
@@ -220,12 +220,12 @@ namespace ZENSANIA.Distributed
 
         public object QueryScalar(string commandText, CommandType commandType, ParameterCollection parameters)
         {
-            return this.Query(commandText, commandType, parameters, ResultType.Scalar); ;
+            return this.Query(commandText, commandType, parameters, ResultType.Scalar);
         }
 
         public IDataReader QueryDataReader(string commandText)
         {
-            return this.QueryDataReader(commandText, (ParameterCollection)null);
+            return this.QueryDataReader(commandText, null);
         }
 
         public IDataReader QueryDataReader(string commandText, ParameterCollection parameters)
@@ -267,7 +267,7 @@ namespace ZENSANIA.Distributed
 
         public DataTable QueryDataTable(string commandText)
         {
-            return this.QueryDataTable(commandText, (ParameterCollection)null);
+            return this.QueryDataTable(commandText, null);
         }
 
         public DataTable QueryDataTable(string commandText, ParameterCollection parameters)
@@ -287,7 +287,7 @@ namespace ZENSANIA.Distributed
 
         public IDictionary<string, object> QueryDictionary(string commandText)
         {
-            return this.QueryDictionary(commandText, (ParameterCollection)null);
+            return this.QueryDictionary(commandText, null);
         }
 
         public IDictionary<string, object> QueryDictionary(string commandText, ParameterCollection parameters)
@@ -307,7 +307,7 @@ namespace ZENSANIA.Distributed
 
         public IList<object> QueryList(string commandText)
         {
-            return this.QueryList(commandText, (ParameterCollection)null);
+            return this.QueryList(commandText, null);
         }
 
         public IList<object> QueryList(string commandText, ParameterCollection parameters)
@@ -329,7 +329,7 @@ namespace ZENSANIA.Distributed
 
         public Matrix QueryMatrix(string commandText)
         {
-            return this.QueryMatrix(commandText, (ParameterCollection)null);
+            return this.QueryMatrix(commandText, null);
         }
 
         public Matrix QueryMatrix(string commandText, ParameterCollection parameters)
@@ -349,7 +349,7 @@ namespace ZENSANIA.Distributed
 
         public DbTableSchema QuerySchema(string commandText)
         {
-            return this.QuerySchema(commandText, (ParameterCollection)null);
+            return this.QuerySchema(commandText, null);
         }
 
         public DbTableSchema QuerySchema(string commandText, ParameterCollection parameters)

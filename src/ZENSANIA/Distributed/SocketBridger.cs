@@ -123,7 +123,7 @@ namespace ZENSANIA.Distributed
 
 			if (ZENSANIA.Application.Instance != null)
 			{
-				ISession sessionObject = (ISession)ZENSANIA.Application.Instance.Session;
+				ISession sessionObject = ZENSANIA.Application.Instance.Session;
 				if (sessionObject != null)
 				{
 					Message.SessionID = sessionObject.ID;
@@ -177,7 +177,7 @@ namespace ZENSANIA.Distributed
 			}
 
 			if (Result.Error != null)
-				throw (Exception)Result.Error;
+				throw Result.Error;
 
 			// A token in the reply replaces the stored one, and its re-encrypted code is sent with
 			// every later call.

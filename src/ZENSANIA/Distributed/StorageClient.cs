@@ -228,11 +228,11 @@ namespace ZENSANIA.Distributed
 
                     if (number % 2 == 0)
                     {
-                        code = (char)('0' + (ushort)(number % 10));
+                        code = (char)('0' + number % 10);
                     }
                     else
                     {
-                        code = (char)('A' + (ushort)(number % 26));
+                        code = (char)('A' + number % 26);
                     }
 
                     // Builds the result one character at a time; for length 12 the result always
