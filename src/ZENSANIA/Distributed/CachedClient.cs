@@ -72,9 +72,7 @@ namespace ZENSANIA.Distributed
 
             var service = ZENSANIA.Services.ServiceContainer.GetService<ICacheService>(bridger);
 
-            var ret = service.Get(key);
-
-            return ret;
+            return service.Get(key);
         }
 
         public void Remove(string key)
@@ -92,9 +90,7 @@ namespace ZENSANIA.Distributed
 
             var service = ZENSANIA.Services.ServiceContainer.GetService<ICacheService>(bridger);
 
-            var ret = service.Exist(key);
-
-            return ret;
+            return service.Exist(key);
         }
 
         public double Memory()
@@ -103,9 +99,7 @@ namespace ZENSANIA.Distributed
 
             var service = ZENSANIA.Services.ServiceContainer.GetService<ICacheService>(bridger);
 
-            var ret = service.Memory();
-
-            return ret;
+            return service.Memory();
         }
 
         public int Count()
@@ -114,9 +108,7 @@ namespace ZENSANIA.Distributed
 
             var service = ZENSANIA.Services.ServiceContainer.GetService<ICacheService>(bridger);
 
-            var ret = service.Count();
-
-            return ret;
+            return service.Count();
         }
 
         public void SetString(string key, string value)
@@ -132,9 +124,7 @@ namespace ZENSANIA.Distributed
         {
             var bytes = this.Get(key);
 
-            var ret = System.Text.Encoding.UTF8.GetString(bytes);
-
-            return ret;
+            return System.Text.Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>
@@ -150,9 +140,7 @@ namespace ZENSANIA.Distributed
         {
             var bytes = this.Get(key);
 
-            var ret = ZENSANIA.Serialization.SerializeHelper.Deserialize(bytes);
-
-            return ret;
+            return ZENSANIA.Serialization.SerializeHelper.Deserialize(bytes);
         }
 
         /// <summary>
@@ -168,9 +156,7 @@ namespace ZENSANIA.Distributed
         {
             var bytes = this.Get(key);
 
-            var ret = this.XmlDeserialize<T>(bytes);
-
-            return ret;
+            return this.XmlDeserialize<T>(bytes);
         }
 
         #region 私有方法
@@ -195,9 +181,9 @@ namespace ZENSANIA.Distributed
         /// Bytes written by SetObject or Set(byte[]) are not XML and will make Deserialize throw
         /// InvalidOperationException.
         /// </summary>
-        private T XmlDeserialize<T>(byte[] n)
+        private T XmlDeserialize<T>(byte[] bytes)
         {
-            using (MemoryStream ms = new MemoryStream(n))
+            using (MemoryStream ms = new MemoryStream(bytes))
             {
                 // A stream built over a byte array already starts at position zero; this reset
                 // keeps the read from the start explicit.

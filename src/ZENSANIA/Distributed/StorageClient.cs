@@ -55,9 +55,7 @@ namespace ZENSANIA.Distributed
         {
             var service = ServiceFactory.GetService<IStorageService>(this.ServiceName);
 
-            var ret = service.GetFile(organization, directory, fileName);
-
-            return ret;
+            return service.GetFile(organization, directory, fileName);
         }
 
         /// <summary>
@@ -103,9 +101,7 @@ namespace ZENSANIA.Distributed
         {
             var service = ServiceFactory.GetService<IStorageService>(this.ServiceName);
 
-            var ret = service.GetFile(this.GetCurrentOrganization(), directory, fileName);
-
-            return ret;
+            return service.GetFile(this.GetCurrentOrganization(), directory, fileName);
         }
 
         /// <summary>
