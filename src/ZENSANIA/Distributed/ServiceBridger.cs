@@ -53,9 +53,7 @@ namespace ZENSANIA.Distributed
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object InvokeMethod(Type serviceType, MethodBase method, object[] args)
         {
-            // Placeholder for the formatted arguments; it stays null unless logging is on.
-            object argsStr = null;
-            return InvokeMethodEx(ref argsStr, serviceType, method, args);
+            return InvokeMethodEx(serviceType, method, args);
         }
 
         public bool EnableLogging
@@ -67,8 +65,10 @@ namespace ZENSANIA.Distributed
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private object InvokeMethodEx(ref object argsStr, Type serviceType, MethodBase method, object[] args)
+        private object InvokeMethodEx(Type serviceType, MethodBase method, object[] args)
         {
+            // The formatted arguments stay null unless logging is on.
+            object argsStr = null;
             if (this.EnableLogging)
                 argsStr = MethodArgumentFormatter.FormatMethodCall(method, args);
 

@@ -44,8 +44,7 @@ namespace ZENSANIA.Distributed
 		
 		public object InvokeMethod(Type serviceType, MethodBase method, object[] args)
 		{
-			object result = null;
-			return _InvokeMethod(ref result, serviceType, method, args);
+			return _InvokeMethod(serviceType, method, args);
 		}
 		
 		public string Url
@@ -66,7 +65,7 @@ namespace ZENSANIA.Distributed
 			set {  FEnableLogging = value; }
 		}
 		
-		private object _InvokeMethod(ref object result, Type serviceType, MethodBase method, object[] args)
+		private object _InvokeMethod(Type serviceType, MethodBase method, object[] args)
 		{
 			Message2 Message = new Message2();
 			string argsLog = string.Empty;
